@@ -39,6 +39,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
             Assert.Equal("Fine", replayedJson.ReasonPhrase);
             Assert.Equal("{\"a\":1}", await replayedJson.Content.ReadAsStringAsync());
             Assert.Equal("json", replayedJson.Headers.GetValues("X-Origin").Single());
+            Assert.Equal("application/json; charset=utf-8", replayedJson.Content.Headers.ContentType!.ToString());
             Assert.Equal(HttpStatusCode.NotFound, replayedMissing.StatusCode);
             Assert.Equal("Not Here", replayedMissing.ReasonPhrase);
             Assert.Equal("<p>gone</p>", await replayedMissing.Content.ReadAsStringAsync());

@@ -72,9 +72,10 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
 
             message.RequestMessage = this.RequestMessage?.Convert();
 
-            // StringContent is created with a default text/plain; charset=utf-8 Content-Type. The
-            // check below keeps that default, so the stored Content-Type is dropped.
+            // StringContent is created with a default text/plain; charset=utf-8 Content-Type. It is
+            // cleared so that the stored content headers take its place.
             var content = new StringContent(this.Content);
+            content.Headers.ContentType = null;
             foreach (KeyValuePair<string, IEnumerable<string>> kvp in this.ContentHeaders)
             {
                 if (!content.Headers.Contains(kvp.Key))
