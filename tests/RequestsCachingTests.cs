@@ -69,8 +69,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
             string postFile = PrepareStoredFile("POST~http~~~cache.test~posted", null);
             var server = new CountingServer(request => Answer(HttpStatusCode.Created, "Created", "made", "text/plain", "server"));
 
-            HttpClient client = CreateClient(server);
-            await client.PostAsync(posted, new StringContent("one"));
+            await CreateClient(server).PostAsync(posted, new StringContent("one"));
             await CreateClient(server).PostAsync(posted, new StringContent("two"));
 
             Assert.Equal(new[] { posted, posted }, server.Received);
