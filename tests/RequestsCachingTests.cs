@@ -37,6 +37,8 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
             Assert.Equal(new[] { json, missing }, server.Received);
             Assert.Equal(HttpStatusCode.OK, replayedJson.StatusCode);
             Assert.Equal("Fine", replayedJson.ReasonPhrase);
+            Assert.Equal(HttpVersion.Version20, replayedJson.Version);
+            Assert.Equal(json, replayedJson.RequestMessage!.RequestUri);
             Assert.Equal("{\"a\":1}", await replayedJson.Content.ReadAsStringAsync());
             Assert.Equal("json", replayedJson.Headers.GetValues("X-Origin").Single());
             Assert.Equal("application/json; charset=utf-8", replayedJson.Content.Headers.ContentType!.ToString());
@@ -109,6 +111,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
         {
             var response = new HttpResponseMessage(status)
             {
+                Version = HttpVersion.Version20,
                 ReasonPhrase = reason,
                 Content = new StringContent(body, System.Text.Encoding.UTF8, mediaType),
             };
