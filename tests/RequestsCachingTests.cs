@@ -17,24 +17,25 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
         public async Task GetIsStoredAndReplayedFromDiskInALaterRun()
         {
             var json = new Uri("http://cache.test/stored/page.json?id=1");
-            var missing = new Uri("http://cache.test/stored/missing");
+            var image = new Uri("http://cache.test/stored/image.png");
+            byte[] imageBytes = { 0x89, 0x50, 0x4E, 0x47, 0xFF, 0x00, 0xC3, 0x28 };
             string jsonFile = PrepareStoredFile("GET~http~~~cache.test~stored~page.json~id~1", null);
-            PrepareStoredFile("GET~http~~~cache.test~stored~missing", null);
+            PrepareStoredFile("GET~http~~~cache.test~stored~image.png", null);
             var server = new CountingServer(request => request.RequestUri == json
                 ? Answer(HttpStatusCode.OK, "Fine", "{\"a\":1}", "application/json", "json")
-                : Answer(HttpStatusCode.NotFound, "Not Here", "<p>gone</p>", "text/html", "html"));
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(imageBytes) });
 
             HttpClient firstRun = CreateClient(server);
+            firstRun.DefaultRequestHeaders.Authorization = new("Bearer", "secret-token");
             Assert.Equal("{\"a\":1}", await firstRun.GetStringAsync(json));
-            HttpResponseMessage firstMissing = await firstRun.GetAsync(missing);
-            Assert.Equal("<p>gone</p>", await firstMissing.Content.ReadAsStringAsync());
-            Assert.True(File.Exists(jsonFile));
+            Assert.Equal(imageBytes, await firstRun.GetByteArrayAsync(image));
+            Assert.DoesNotContain("secret-token", File.ReadAllText(jsonFile));
 
             HttpClient laterRun = CreateClient(server);
             HttpResponseMessage replayedJson = await laterRun.GetAsync(json);
-            HttpResponseMessage replayedMissing = await laterRun.GetAsync(missing);
+            byte[] replayedImage = await laterRun.GetByteArrayAsync(image);
 
-            Assert.Equal(new[] { json, missing }, server.Received);
+            Assert.Equal(new[] { json, image }, server.Received);
             Assert.Equal(HttpStatusCode.OK, replayedJson.StatusCode);
             Assert.Equal("Fine", replayedJson.ReasonPhrase);
             Assert.Equal(HttpVersion.Version20, replayedJson.Version);
@@ -42,10 +43,27 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Tests
             Assert.Equal("{\"a\":1}", await replayedJson.Content.ReadAsStringAsync());
             Assert.Equal("json", replayedJson.Headers.GetValues("X-Origin").Single());
             Assert.Equal("application/json; charset=utf-8", replayedJson.Content.Headers.ContentType!.ToString());
-            Assert.Equal(HttpStatusCode.NotFound, replayedMissing.StatusCode);
-            Assert.Equal("Not Here", replayedMissing.ReasonPhrase);
-            Assert.Equal("<p>gone</p>", await replayedMissing.Content.ReadAsStringAsync());
-            Assert.Equal("html", replayedMissing.Headers.GetValues("X-Origin").Single());
+            Assert.Equal(imageBytes, replayedImage);
+        }
+
+        [Fact]
+        public async Task GetWithAnErrorOrAnOverlongKeyIsNotStoredAndStillAnswers()
+        {
+            var missing = new Uri("http://cache.test/unstored/missing");
+            var overlong = new Uri("http://cache.test/unstored/page?q=" + new string('q', 300));
+            string missingFile = PrepareStoredFile("GET~http~~~cache.test~unstored~missing", null);
+            var server = new CountingServer(request => request.RequestUri == missing
+                ? Answer(HttpStatusCode.NotFound, "Not Here", "<p>gone</p>", "text/html", "html")
+                : Answer(HttpStatusCode.OK, "OK", "long", "text/plain", "server"));
+
+            HttpClient client = CreateClient(server);
+            HttpResponseMessage firstMissing = await client.GetAsync(missing);
+            Assert.Equal("<p>gone</p>", await firstMissing.Content.ReadAsStringAsync());
+            Assert.False(File.Exists(missingFile));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(missing)).StatusCode);
+            Assert.Equal("long", await client.GetStringAsync(overlong));
+
+            Assert.Equal(new[] { missing, missing, overlong }, server.Received);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
             this.Response = null!;
         }
 
-        public CacheContainer(CacheKey key, HttpResponseMessage response, string content)
+        public CacheContainer(CacheKey key, HttpResponseMessage response, byte[] content)
         {
             this.Key = key;
             this.Response = CacheHttpResponseMessage.Build(response, content);

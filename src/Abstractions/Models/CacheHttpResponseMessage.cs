@@ -3,7 +3,7 @@ using System.Net;
 namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
 {
     /// <summary>
-    /// This holds the status, the headers, the body as a string and a request snapshot, in a form
+    /// This holds the status, the headers, the body as bytes and a request snapshot, in a form
     /// Newtonsoft can round-trip.
     /// </summary>
     internal class CacheHttpResponseMessage
@@ -15,7 +15,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
             Version = new Version();
             ReasonPhrase = null;
             TrailingHeaders = Array.Empty<KeyValuePair<string, IEnumerable<string>>>();
-            Content = string.Empty;
+            Content = Array.Empty<byte>();
             ContentHeaders = Array.Empty<KeyValuePair<string, IEnumerable<string>>>();
             RequestMessage = null;
         }
@@ -25,7 +25,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
         public Version Version { get; set; }
         public string? ReasonPhrase { get; set; }
         public IEnumerable<KeyValuePair<string, IEnumerable<string>>> TrailingHeaders { get; set; }
-        public string Content { get; set; }
+        public byte[] Content { get; set; }
         public IEnumerable<KeyValuePair<string, IEnumerable<string>>> ContentHeaders { get; set; }
         public CacheHttpRequestMessage? RequestMessage { get; set; }
 
@@ -33,7 +33,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
         /// The header collections are stored as references to the live response's collections. They
         /// are only copied out when the container is serialized.
         /// </summary>
-        internal static CacheHttpResponseMessage Build(HttpResponseMessage response, string content) => new()
+        internal static CacheHttpResponseMessage Build(HttpResponseMessage response, byte[] content) => new()
         {
             StatusCode = response.StatusCode,
             Headers = response.Headers,
@@ -45,7 +45,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
             RequestMessage = new CacheHttpRequestMessage()
             {
                 Method = response.RequestMessage!.Method,
-                Headers = response.RequestMessage!.Headers,
+                Headers = response.RequestMessage!.Headers.Where(h => h.Key is not ("Authorization" or "Proxy-Authorization")),
                 Options = response.RequestMessage!.Options,
                 Version = response.RequestMessage!.Version,
                 RequestUri = response.RequestMessage!.RequestUri,
@@ -72,10 +72,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
 
             message.RequestMessage = this.RequestMessage?.Convert();
 
-            // StringContent is created with a default text/plain; charset=utf-8 Content-Type. It is
-            // cleared so that the stored content headers take its place.
-            var content = new StringContent(this.Content);
-            content.Headers.ContentType = null;
+            var content = new ByteArrayContent(this.Content);
             foreach (KeyValuePair<string, IEnumerable<string>> kvp in this.ContentHeaders)
             {
                 if (!content.Headers.Contains(kvp.Key))

@@ -34,9 +34,20 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations.Storages
         async Task IHttpCacheStorage.SaveAsync(Abstractions.Models.CacheKey key, byte[] bytes, CancellationToken cancellationToken)
         {
             string path = PreparePath(key);
-            // This overwrites any existing file for the key. Nothing locks the file, so concurrent
-            // writers of one key can collide.
-            await IO.File.WriteAllBytesAsync(path, bytes, cancellationToken);
+            string temporary = IO.Path.Combine(_root, IO.Path.GetRandomFileName());
+            // The bytes go to a file of their own that then replaces any existing file for the key,
+            // so a reader sees a whole file and concurrent writers of one key don't collide.
+            try
+            {
+                await IO.File.WriteAllBytesAsync(temporary, bytes, cancellationToken);
+                IO.File.Move(temporary, path, true);
+            }
+            catch (IO.PathTooLongException)
+            {
+                // A key longer than the file system allows is not stored, and the response is
+                // still returned.
+                IO.File.Delete(temporary);
+            }
         }
 
         private string PreparePath(Abstractions.Models.CacheKey key)

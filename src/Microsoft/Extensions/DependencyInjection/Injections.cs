@@ -49,8 +49,8 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations
         }
 
         /// <summary>
-        /// Only GET results are stored. The response itself is not checked, so error status codes
-        /// get cached and replayed too.
+        /// Only GET results with a success status code are stored, so an error is asked for again
+        /// by the next identical request.
         /// </summary>
         bool IHttpCache.IsCacheable(HttpRequestMessage request, HttpResponseMessage response)
         {
@@ -59,7 +59,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations
                 return false;
             }
 
-            return true;
+            return response.IsSuccessStatusCode;
         }
 
         async Task<HttpResponseMessage?> IHttpCache.GetAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -101,7 +101,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations
         private static async Task<Abstractions.Models.CacheContainer> PrepareAsync(HttpResponseMessage response)
         {
             Abstractions.Models.CacheKey key = PrepareKey(response.RequestMessage!);
-            string content = await response.Content.ReadAsStringAsync();
+            byte[] content = await response.Content.ReadAsByteArrayAsync();
             return new Abstractions.Models.CacheContainer(key, response, content);
         }
     }
