@@ -26,11 +26,6 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations.Converters
         CacheContainer? IHttpMessagesConverter.Deserialize(byte[] bytes)
         {
             string serialized = _encoding.GetString(bytes);
-
-            // This result is discarded. Only the second deserialization is returned, so every load
-            // parses the JSON twice.
-            _ = JsonConvert.DeserializeObject<CacheContainer>(serialized);
-
             return JsonConvert.DeserializeObject<CacheContainer>(serialized);
         }
     }
