@@ -82,9 +82,6 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
             }
 
             message.Content = content;
-            // This repeats the earlier assignment, so the request snapshot is converted twice and
-            // the second copy wins.
-            message.RequestMessage = this.RequestMessage?.Convert();
 
             return message;
         }
