@@ -74,10 +74,10 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations
                 return null;
             }
 
-            Abstractions.Models.CacheContainer? response = _converter.Deserialize(bytes);
+            Abstractions.Models.CacheContainer? container = _converter.Deserialize(bytes);
 
             // If the stored file holds JSON null, this returns null and the request is sent again.
-            return response?.BuildResponse();
+            return container?.BuildResponse();
         }
 
         async Task IHttpCache.SetAsync(HttpRequestMessage request, HttpResponseMessage response, CancellationToken cancellationToken)
