@@ -14,7 +14,7 @@ namespace Tallenix.Libraries.CSharp.RequestsCaching.Implementations.Storages
         /// </summary>
         public HttpCacheStorageOnDisk()
         {
-            _root = $"./responses/";
+            _root = "./responses/";
         }
 
         async Task<byte[]?> IHttpCacheStorage.LoadAsync(Abstractions.Models.CacheKey key, CancellationToken cancellationToken)
