@@ -1,11 +1,11 @@
 namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
 {
+    /// <summary>
+    /// This is a serializable snapshot of a request. Convert rebuilds an HttpRequestMessage
+    /// with no body.
+    /// </summary>
     internal class CacheHttpRequestMessage
     {
-        /// <summary>
-        /// This is a serializable snapshot of a request. Convert rebuilds an HttpRequestMessage
-        /// with no body.
-        /// </summary>
         public HttpMethod Method { get; init; } = HttpMethod.Get;
         public Uri? RequestUri { get; init; }
         public IEnumerable<KeyValuePair<string, IEnumerable<string>>> Headers { get; init; } = Array.Empty<KeyValuePair<string, IEnumerable<string>>>();
