@@ -1,7 +1,7 @@
 namespace Tallenix.Libraries.CSharp.RequestsCaching.Abstractions.Models
 {
     /// <summary>
-    /// No code here reads this value, and content is always stored as a string.
+    /// No code here reads this value. Content is always stored as bytes.
     /// </summary>
     internal enum CacheHttpResponseType
     {
